@@ -20,6 +20,12 @@ namespace WorkflowFacadeService.Tests
         public static readonly NetTcpBinding Binding = new NetTcpBinding(SecurityMode.None);
         private readonly Process m_host;
 
+        /// <summary>
+        /// The one subscriber that the tests share: Mono's net.tcp listener can lose a connection that comes
+        /// in just as an aborted one is dropped, so the tests do not connect one each.
+        /// </summary>
+        public readonly Subscriber Events;
+
         public BackEnd()
         {
             File.Delete(Path.Combine(Folder, "WorkflowFacadeService.log"));
@@ -31,6 +37,7 @@ namespace WorkflowFacadeService.Tests
                 RedirectStandardOutput = true
             });
             Assert.StartsWith("Workflow back end ready", m_host.StandardOutput.ReadLine());
+            Events = new Subscriber();
         }
 
         public WorkflowFacadeProxy Facade()
@@ -40,6 +47,7 @@ namespace WorkflowFacadeService.Tests
 
         public void Dispose()
         {
+            Events.Dispose();
             m_host.StandardInput.WriteLine();
             if (!m_host.WaitForExit(10000))
             {

@@ -8,21 +8,17 @@ namespace WorkflowFacadeService.Tests
     /// <summary>
     /// Each job of the back end, through WorkflowFacadeProxy and WorkflowEventsSubscribeProxy.
     /// </summary>
-    public class WorkflowFacadeTests : IClassFixture<BackEnd>, IDisposable
+    public class WorkflowFacadeTests : IClassFixture<BackEnd>
     {
         private const string App = "tests";
         private const string TwoJobs = "<Workflow><Job ID='a' Command='echo' Arguments='a'/><Job ID='b' Command='{0}'/></Workflow>";
         private readonly BackEnd m_backEnd;
-        private readonly Subscriber m_subscriber = new Subscriber();
+        private readonly Subscriber m_subscriber;
 
         public WorkflowFacadeTests(BackEnd backEnd)
         {
             m_backEnd = backEnd;
-        }
-
-        public void Dispose()
-        {
-            m_subscriber.Dispose();
+            m_subscriber = backEnd.Events;
         }
 
         private static string NewID()
