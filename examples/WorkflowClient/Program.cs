@@ -13,6 +13,7 @@ namespace WorkflowClient
     public class Program : IWorkflowServiceEvents
     {
         private static readonly ManualResetEvent m_finished = new ManualResetEvent(false);
+        private static string m_workflowID;
 
         public static void Main(string[] args)
         {
@@ -24,7 +25,7 @@ namespace WorkflowClient
                 events.Subscribe(operation);
             }
             var facade = new WorkflowFacadeProxy(binding, new EndpointAddress("net.tcp://localhost:8731/WorkflowFacade"));
-            string appID = args[1], workflowID = args[2], script = args.Length > 3 ? File.ReadAllText(args[3]) : "";
+            string appID = args[1], workflowID = m_workflowID = args[2], script = args.Length > 3 ? File.ReadAllText(args[3]) : "";
             switch (args[0])
             {
                 case "execute": facade.ExecuteWorkflow(workflowID, appID, "DB", script); break;
@@ -46,7 +47,7 @@ namespace WorkflowClient
         public void WorkflowStatusChanged(string appID, string workflowID, string workflowStatus, string message)
         {
             Console.WriteLine("{0}/{1} workflow: {2} {3}", appID, workflowID, workflowStatus, message);
-            if (workflowStatus != "Running")
+            if (workflowID == m_workflowID && workflowStatus != "Running")
             {
                 m_finished.Set();
             }

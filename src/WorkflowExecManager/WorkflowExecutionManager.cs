@@ -17,7 +17,7 @@ namespace WorkflowExecManager
         #region Fields
 
         /// <summary>
-        /// Queued until the run starts.
+        /// Queued until the run is launched.
         /// </summary>
         public Status m_workflowStartStatus = new Status(ExecutionStatus.Queued, null);
         private readonly string m_appID;
@@ -56,17 +56,13 @@ namespace WorkflowExecManager
         }
 
         /// <summary>
-        /// Runs the workflow on the calling thread, once, and reports how it ended.
+        /// Runs the workflow on the calling thread and reports how it ended.
         /// </summary>
         public void ExecuteWorkflow()
         {
             bool abortedWhileQueued;
             lock (this)
             {
-                if (m_workflowStartStatus.StatusValue != ExecutionStatus.Queued)
-                {
-                    return;
-                }
                 m_workflowStartStatus = new Status(ExecutionStatus.Running, null);
                 abortedWhileQueued = m_abortRequested;
             }

@@ -347,6 +347,7 @@ namespace Zensaro.WorkflowFramework
                             // then launch a new thread to execute it. 
                             ParameterizedThreadStart ts = new ParameterizedThreadStart(LaunchWorkflow);
                             Thread t = new Thread(ts);
+                            wf.m_workflowStartStatus = new Status(ExecutionStatus.Running, null);
                             t.Start(m_workflowExecManagerList[i]);
                             m_WorkflowsInProgress++;
                             break; // Keeps a new thread from being immediately launched for the rest of the queued items.
