@@ -36,6 +36,7 @@ namespace WorkflowClient
             }
             m_finished.WaitOne();
             facade.Close();
+            // Mono does not finish closing a duplex net.tcp session; the back end drops a subscriber that has gone.
             events.Abort();
         }
 
