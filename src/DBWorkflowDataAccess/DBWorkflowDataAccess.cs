@@ -46,23 +46,27 @@ namespace DBWorkflowDataAccess
             Execute("DELETE FROM job_status WHERE app_id = @app AND workflow_id = @workflow", appID, workflowID);
         }
 
-        private void Execute(string sql, string appID, string workflowID, string jobID = null, string status = null)
+        private void Execute(string sql, params string[] values)
         {
             using (var connection = new NpgsqlConnection(m_connectionString))
-            using (var command = Command(connection, sql, appID, workflowID))
+            using (var command = Command(connection, sql, values))
             {
-                command.Parameters.AddWithValue("job", (object)jobID ?? "");
-                command.Parameters.AddWithValue("status", (object)status ?? "");
                 command.ExecuteNonQuery();
             }
         }
 
-        private static NpgsqlCommand Command(NpgsqlConnection connection, string sql, string appID, string workflowID)
+        /// <summary>
+        /// Opens the connection and binds the values, in order, to @app, @workflow, @job and @status.
+        /// </summary>
+        private static NpgsqlCommand Command(NpgsqlConnection connection, string sql, params string[] values)
         {
             connection.Open();
             var command = new NpgsqlCommand(sql, connection);
-            command.Parameters.AddWithValue("app", appID);
-            command.Parameters.AddWithValue("workflow", workflowID);
+            string[] names = { "app", "workflow", "job", "status" };
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.AddWithValue(names[i], values[i]);
+            }
             return command;
         }
     }

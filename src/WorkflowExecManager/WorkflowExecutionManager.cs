@@ -17,7 +17,7 @@ namespace WorkflowExecManager
         #region Fields
 
         /// <summary>
-        /// Queued until the run is launched.
+        /// Queued until the facade launches the run.
         /// </summary>
         public Status m_workflowStartStatus = new Status(ExecutionStatus.Queued, null);
         private readonly string m_appID;
@@ -60,13 +60,7 @@ namespace WorkflowExecManager
         /// </summary>
         public void ExecuteWorkflow()
         {
-            bool abortedWhileQueued;
-            lock (this)
-            {
-                m_workflowStartStatus = new Status(ExecutionStatus.Running, null);
-                abortedWhileQueued = m_abortRequested;
-            }
-            if (abortedWhileQueued)
+            if (m_abortRequested)
             {
                 OnWorkflowStatusChanged(new Status(ExecutionStatus.Aborted, "Workflow aborted while queued"));
                 return;
