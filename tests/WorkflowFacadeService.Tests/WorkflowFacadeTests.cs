@@ -77,23 +77,24 @@ namespace WorkflowFacadeService.Tests
         }
 
         [Fact]
-        public void AbortEndsARunningWorkflowAndAQueuedOneWithoutRunningIt()
+        public void AbortEndsRunningWorkflowsAndAQueuedOneWithoutRunningIt()
         {
-            string running = NewID(), other = NewID(), queued = NewID();
+            string app = NewID(), running = NewID(), other = NewID(), queued = NewID();
             using (var facade = m_backEnd.Facade())
             {
-                facade.ExecuteWorkflow(running, App, "DB", Sleep(30));
-                facade.ExecuteWorkflow(other, App, "DB", Sleep(30));
-                facade.ExecuteWorkflow(queued, App, "DB", Sleep(0));
+                facade.ExecuteWorkflow(running, app, "DB", Sleep(30));
+                facade.ExecuteWorkflow(other, app, "DB", Sleep(30));
+                facade.ExecuteWorkflow(queued, app, "DB", Sleep(0));
                 m_subscriber.WaitFor(running, e => e == "job s Running");
                 m_subscriber.WaitFor(other, e => e == "job s Running");
-                facade.AbortWorkflow(queued, App);
-                facade.AbortWorkflow(running, App);
-                Assert.Equal(new[] { "workflow Running ", "job s Running", "job s Aborted", "workflow AbortCompleted Job s aborted" },
-                    m_subscriber.WaitForEnd(running));
+                facade.AbortWorkflow(queued, app);
+                facade.AbortWorkflow("", app); // every workflow of the application
+                foreach (string workflowID in new[] { running, other })
+                {
+                    Assert.Equal(new[] { "workflow Running ", "job s Running", "job s Aborted", "workflow AbortCompleted Job s aborted" },
+                        m_subscriber.WaitForEnd(workflowID));
+                }
                 Assert.Equal(new[] { "workflow Aborted Workflow aborted while queued" }, m_subscriber.WaitForEnd(queued));
-                facade.AbortWorkflow(other, App);
-                m_subscriber.WaitForEnd(other);
             }
         }
 

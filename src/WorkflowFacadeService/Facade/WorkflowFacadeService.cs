@@ -137,7 +137,10 @@ namespace Zensaro.WorkflowFramework
                 || (workflowEventArgs.Status.StatusValue == ExecutionStatus.Failed )
                 || (workflowEventArgs.Status.StatusValue == ExecutionStatus.AbortCompleted ))
             {
-                m_WorkflowsInProgress--;
+                lock (m_workflowExecManagerList)
+                {
+                    m_WorkflowsInProgress--;
+                }
                 RemoveFromQueue((WorkflowExecutionManager)sender); 
                 
             }        
@@ -194,7 +197,7 @@ namespace Zensaro.WorkflowFramework
                             this.m_workflowExecManagerList[i].GetWorkflowID() == workflowID)
                         {
                             this.m_workflowExecManagerList[i].AbortWorkflow();
-                            if (string.IsNullOrEmpty(workflowID))
+                            if (!string.IsNullOrEmpty(workflowID))
                             {
                                 break;
                             }
