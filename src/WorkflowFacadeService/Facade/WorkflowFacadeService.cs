@@ -56,9 +56,9 @@ namespace Zensaro.WorkflowFramework
                 m_proxy.Close();
         }
 
-        private void JudgeLogger()
+        private void EnsureLogger()
         {
-            if (Equals(this.m_Logger, null))
+            if (this.m_Logger == null)
             {
                 m_Logger = DIContainer.Resolve<ILogger>(IxmelorResource.TextLoggerKey);
             }
@@ -79,7 +79,7 @@ namespace Zensaro.WorkflowFramework
                 }
                 catch (Exception ex)
                 {
-                    JudgeLogger();
+                    EnsureLogger();
                     string error = string.Format(IxmelorResource.LogFormat, MethodBase.GetCurrentMethod().Name, ex.Message, ex.Source, ex.StackTrace);
                     this.m_Logger.Write(error, Category.Exception, Severity.Error);
                     Console.WriteLine(ex.ToString());
@@ -106,7 +106,7 @@ namespace Zensaro.WorkflowFramework
                 }
                 catch (Exception ex)
                 {
-                    JudgeLogger();
+                    EnsureLogger();
                     string error = string.Format(IxmelorResource.LogFormat, MethodBase.GetCurrentMethod().Name, ex.Message, ex.Source, ex.StackTrace);
                     this.m_Logger.Write(error, Category.Exception, Severity.Error);
                     Console.WriteLine(ex.ToString());
@@ -125,7 +125,7 @@ namespace Zensaro.WorkflowFramework
                 }
                 catch (Exception ex)
                 {
-                    JudgeLogger();
+                    EnsureLogger();
                     string error = string.Format(IxmelorResource.LogFormat, MethodBase.GetCurrentMethod().Name, ex.Message, ex.Source, ex.StackTrace);
                     this.m_Logger.Write(error, Category.Exception, Severity.Error);
                     Console.WriteLine(ex.ToString());
@@ -157,7 +157,7 @@ namespace Zensaro.WorkflowFramework
                 }
                 catch (Exception ex)
                 {
-                    JudgeLogger();
+                    EnsureLogger();
                     string error = string.Format(IxmelorResource.LogFormat, MethodBase.GetCurrentMethod().Name, ex.Message, ex.Source, ex.StackTrace);
                     this.m_Logger.Write(error, Category.Exception, Severity.Error);
                     Console.WriteLine(ex.ToString());
