@@ -29,12 +29,12 @@ namespace Zensaro.WorkflowFramework
 
         public void Subscribe(string eventOperation)
         {
-            ((ISubscriptionService)Channel).Subscribe(eventOperation);
+            Channel.Subscribe(eventOperation);
         }
 
         public void Unsubscribe(string eventOperation)
         {
-            ((ISubscriptionService)Channel).Unsubscribe(eventOperation);
+            Channel.Unsubscribe(eventOperation);
         }
 
         #endregion
