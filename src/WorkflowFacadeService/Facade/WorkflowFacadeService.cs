@@ -45,9 +45,9 @@ namespace Zensaro.WorkflowFramework
             m_Logger = DIContainer.Resolve<ILogger>(IxmelorResource.TextLoggerKey);
         }
 
-        public void SetLimit(int i)
+        public void SetLimit(int limit)
         {
-            m_ConcurrentWorkflowsLimit = i;
+            m_ConcurrentWorkflowsLimit = limit;
         }
 
         ~WorkflowFacadeService()
